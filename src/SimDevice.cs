@@ -1,0 +1,305 @@
+#region using
+
+using System;
+using System.IO;
+using System.ComponentModel;
+using NemesisCore;
+using System.Runtime.CompilerServices;
+using ResponseManager;
+
+#endregion
+
+namespace Nemesis
+{
+    /// <summary>
+    /// Simulated device
+    /// </summary>
+    public abstract class SimDevice : INotifyPropertyChanged, IConfiguration
+    {
+        #region private members
+
+        private PropertyChangedEventHandler propertyChangedEvent;
+        private string configFilename;
+        private string sortInfo;
+        private DeviceConfig deviceConfig;
+        private bool isRunning;
+
+        #endregion
+
+        /// <summary>
+        /// Returns the <see cref="NemesisCore.ResponseManager"/> instance.
+        /// </summary>
+        [CLSCompliant(false)]
+        public abstract NemesisCore.ResponseManager NemesisCoreResponseManager { get; }
+
+        /// <summary>
+        /// Returns the Response manager
+        /// </summary>
+        public abstract ResponseManager.ResponseManager ResponseManager { get; }
+
+        /// <summary>
+        /// Returns the broadcast manger
+        /// </summary>
+        public abstract BroadcastManager BroadcastManager { get; }
+
+        /// <summary>
+        /// Returns the simulation type of the implemeted message channel.
+        /// </summary>
+        public abstract SimulationTypes SimType { get; }
+
+        #region abstract Methods
+
+        /// <summary>
+        /// Saves the simulator config.
+        /// The simulation management of the inheriting class has to decide
+        /// what data must be saved.
+        /// </summary>
+        /// <param name="textWriter">The text writer.</param>
+        protected abstract void SaveSimulatorConfig(TextWriter textWriter);
+
+        /// <summary>
+        /// Loads the simulator config.
+        /// The simulation management of the inheriting class has to decide
+        /// what data must be loaded.
+        /// </summary>
+        /// <param name="textReader">The text reader.</param>
+        protected abstract void LoadSimulatorConfig(TextReader textReader);
+
+        /// <summary>
+        /// Starts the device simulation Management have to build up the
+        /// connection to its hardware or simulated hardware alias tcp/ip server.
+        /// </summary>
+        /// <returns>True if sucecdded.</returns>
+        protected abstract bool StartDeviceSimulation();
+
+        /// <summary>
+        /// Creates the simulator information. An inheriting simulation
+        /// management has to create et all management object they will
+        /// need for simulation e.g. Global Management etc.
+        /// </summary>
+        protected abstract void CreateSimulatorInfo();
+
+        /// <summary>
+        /// Deletes the simulator information.
+        /// An inheriting simulation management has to delete all
+        /// management data as well as management objects.
+        /// </summary>
+        protected abstract void DeleteSimulatorInfo();
+
+        /// <summary>
+        /// Stops the device simulation.
+        /// </summary>
+        protected abstract void StopDeviceSimulation();
+        #endregion
+
+        #region Events
+
+        /// <summary>
+        /// Occurs when [property changed].
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            add
+            {
+                PropertyChangedEventHandler handler2;
+                // Lock-free subscribe: the handler list is rebuilt and swapped in only if no other
+                // thread changed it meanwhile, so concurrent adds are never lost.
+                PropertyChangedEventHandler propertychangedevent = this.propertyChangedEvent;
+                do
+                {
+                    handler2 = propertychangedevent;
+                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler) Delegate.Combine(handler2, value);
+                    propertychangedevent = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, handler3, handler2);
+                }
+                while (propertychangedevent != handler2);
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            remove
+            {
+                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler propertychangedevent = this.propertyChangedEvent;
+                do
+                {
+                    handler2 = propertychangedevent;
+                    // Delegate.Remove on a handler that was never added leaves the list unchanged,
+                    // so the loop still ends after one pass.
+                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler) Delegate.Remove(handler2, value);
+                    propertychangedevent = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, handler3, handler2);
+                }
+                while (propertychangedevent != handler2);
+            }
+        }
+
+        #endregion
+
+        #region public methods
+
+        /// <summary>
+        /// Saves the configuration.
+        /// </summary>
+        /// <param name="streamWriter">The writer.</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SaveConfiguration(TextWriter streamWriter)
+        {
+            // The device settings are written before the simulator-specific data;
+            // LoadConfiguration must read the same stream back in matching order.
+            DeviceConfig.SaveConfiguration(streamWriter);
+            SaveSimulatorConfig(streamWriter);
+        }
+
+        /// <summary>
+        /// Loads the configuration.
+        /// </summary>
+        /// <param name="streamReader">The reader.</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LoadConfiguration(TextReader streamReader)
+        {
+            // The simulator data is read first here, the reverse of the write order in
+            // SaveConfiguration, so a file written by SaveConfiguration is only read back
+            // correctly if the derived class's loader tolerates that order.
+            LoadSimulatorConfig(streamReader);
+            DeviceConfig.LoadConfiguration(streamReader);
+        }
+
+        #endregion
+
+        #region public  properties
+
+        /// <summary>
+        /// Gets the device configuration.
+        /// </summary>
+        /// <value>The device configuration.</value>
+        public DeviceConfig DeviceConfig
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                // Created on first access, so DeviceConfig never returns null; this lazy path has
+                // no locking for concurrent first use.
+                return deviceConfig ?? (deviceConfig = new DeviceConfig());
+            }
+
+        }
+
+        /// <summary>
+        /// Starts the simulation.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartSimulation()
+        {
+            // IsRunning mirrors the derived class's start result, so a failed start leaves it
+            // false and raises no change event if it was already false.
+            IsRunning = StartDeviceSimulation();
+        }
+
+        /// <summary>
+        /// Creates the simulation information.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CreateSimInfo()
+        {
+            CreateSimulatorInfo();
+        }
+
+        /// <summary>
+        /// Deletes the simulation information.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DeleteSimInfo()
+        {
+            DeleteSimulatorInfo();
+        }
+
+        /// <summary>
+        /// Stops the simulation.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StopSimulation()
+        {
+            // The flag is cleared and the change raised before the derived class stops, so
+            // listeners see "not running" even if the stop then throws.
+            IsRunning = false;
+            StopDeviceSimulation();
+        }
+
+        /// <summary>
+        /// Gets a value indicating whether this instance is simulation running.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if this instance is simulation running; otherwise, <c>false</c>.
+        /// </value>
+        public bool IsRunning
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return isRunning; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            private set
+            {
+                // Assigning the current value is a no-op, so repeated starts or stops raise no
+                // duplicate notifications.
+                if (isRunning == value) return;
+                isRunning = value;
+                // The property name comes from the private enum so it matches the member name
+                // IsRunning that bound listeners expect.
+                NotifyPropertyChanged(Properties.IsRunning.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the config filename.
+        /// </summary>
+        /// <value>The config filename.</value>
+        public string ConfigFileName
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return configFilename; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { configFilename = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the sort info.
+        /// </summary>
+        /// <value>The sort info.</value>
+        public string SortInfo
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return sortInfo; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { sortInfo = value; }
+        }
+
+        #endregion
+
+        #region Private - Protected Methods
+
+        /// <summary>
+        /// Notifies the property changed.
+        /// </summary>
+        /// <param name="prop">The prop.</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected void NotifyPropertyChanged(string prop)
+        {
+            // The field is read twice; a handler removed on another thread between the check and
+            // the call could leave it null at the call.
+            if (propertyChangedEvent != null)
+            {
+                propertyChangedEvent(this, new PropertyChangedEventArgs(prop));
+            }
+        }
+
+        #endregion
+
+        #region Internal Enum
+
+        /// <summary>
+        /// Exists only to supply property names for change notifications.
+        /// </summary>
+        private enum Properties
+        {
+            IsRunning
+        }
+        #endregion
+    }
+}
