@@ -91,13 +91,13 @@ namespace Nemesis
                     while (myCount < numberOfDevices)
                     {
                         SimDevice myCurrentSimDevice = null;
-                        // Each device starts with its simulation type. Only DBCSim creates a
+                        // Each device starts with its simulation type. Only Protocol creates a
                         // device; Trace and unknown values throw, which ends the load.
                         simulationType = (SimulationTypes)(int.Parse((String)(streamReader.ReadLine()), CultureInfo.InvariantCulture));
 
                         switch(simulationType)
                         {
-                            case SimulationTypes.DBCSim:
+                            case SimulationTypes.Protocol:
                                 myCurrentSimDevice = new ProtocolSimDevice();
                                 break;
                             case SimulationTypes.Trace:

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using JetBrains.Annotations;
-using Nemesis.ConfigurationManagement;
-using Nemesis.ProtocolDataUnit;
 using PacketDotNet;
 
 namespace Nemesis

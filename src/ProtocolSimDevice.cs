@@ -17,7 +17,7 @@ namespace Nemesis
         /// <summary>
         /// Storage for request data.
         /// </summary>
-        private ResponseManager responseManager;
+        private ResponseManager.ResponseManager responseManager;
 
         /// <summary>
         /// Storage for broadcast data.
@@ -139,10 +139,10 @@ namespace Nemesis
         /// <summary>
         /// Request and response manager
         /// </summary>
-        public override ResponseManager ResponseManager
+        public override ResponseManager.ResponseManager ResponseManager
         {
             // Created on first access, so the derived class always gets a non-null manager.
-            get { return responseManager ?? (responseManager = new ResponseManager()); }
+            get { return responseManager ?? (responseManager = new ResponseManager.ResponseManager()); }
         }
 
         /// <summary>

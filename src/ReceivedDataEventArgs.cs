@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using NemesisCore;
-using NemesisCore.CallbackData;
+using static NemesisCore.CallbackData;
 using System.Runtime.CompilerServices;
 
 #endregion

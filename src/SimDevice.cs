@@ -6,6 +6,7 @@ using System.ComponentModel;
 using NemesisCore;
 using System.Runtime.CompilerServices;
 using ResponseManager;
+using ConfigurationManager;
 
 #endregion
 
@@ -155,11 +156,10 @@ namespace Nemesis
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadConfiguration(TextReader streamReader)
         {
-            // The simulator data is read first here, the reverse of the write order in
-            // SaveConfiguration, so a file written by SaveConfiguration is only read back
-            // correctly if the derived class's loader tolerates that order.
-            LoadSimulatorConfig(streamReader);
+            // The device settings are read first, in the write order of SaveConfiguration, so the
+            // simulator data can use them (e.g. the device type).
             DeviceConfig.LoadConfiguration(streamReader);
+            LoadSimulatorConfig(streamReader);
         }
 
         #endregion
