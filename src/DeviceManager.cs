@@ -54,9 +54,9 @@ namespace Nemesis
                 // zero, so both forms give the same value.
                 if (currentSelectedDevice.DeviceConfig.J1939Name != 0)
                 {
-                    // Written with the current culture but read back with the invariant culture.
-                    // Both give plain digits for an integer, so the value round-trips.
-                    streamWriter.WriteLine(Convert.ToString(currentSelectedDevice.DeviceConfig.J1939Name, CultureInfo.CurrentCulture));
+                    // Written and read back with the invariant culture, so a negative name (bit 63
+                    // set) keeps a plain minus sign and round-trips.
+                    streamWriter.WriteLine(Convert.ToString(currentSelectedDevice.DeviceConfig.J1939Name, CultureInfo.InvariantCulture));
                 }
                 else
                 {

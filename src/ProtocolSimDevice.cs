@@ -295,7 +295,10 @@ namespace Nemesis
         /// Request logging DataTable source.
         /// </summary>
         /// <returns>Request logging table</returns>
-        public DataTable IncomingRequestTable => (DataTable)requestTable.Copy();
+        public DataTable IncomingRequestTable
+        {
+            get { lock (requestTable) { return requestTable.Copy(); } }
+        }
         
         /// <summary>
         /// Returns Parameter List table View
@@ -407,9 +410,10 @@ namespace Nemesis
                             // In this ID band a row is only counted again when the data is
                             // identical. Otherwise the scan goes on, and a new row is added for
                             // the new data.
-                            if (((string)raw[RqstTableColumnNames.Data.ToString()]).Equals(callbackData.Data.ToString()))
+                            if (callbackData.Data.Equals(raw[RqstTableColumnNames.Data.ToString()]))
                             {
                                 raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
+                                raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
                                 dataExist = true;
                                 break;
                             }
@@ -420,6 +424,7 @@ namespace Nemesis
                         if (((string)raw[RqstTableColumnNames.Id.ToString()]).Equals(idString))
                         {
                             raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
+                            raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
                             raw[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
                             dataExist = true;
                             break;
@@ -447,6 +452,7 @@ namespace Nemesis
                         rowId.Equals(idString))
                     {
                         raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
+                        raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
                         raw[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
                         dataExist = true;
                         break;
@@ -460,6 +466,7 @@ namespace Nemesis
                 {
                     DataRow row = requestTable.NewRow();
 
+                    row[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
                     row[RqstTableColumnNames.Count.ToString()] = 1;
                     row[RqstTableColumnNames.Name.ToString()] = name;
                     row[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
@@ -495,15 +502,18 @@ namespace Nemesis
             // listed parameter is read back. A null result keeps the previous CValue.
             if (callbackData.Type == CallbackData.RequestTypes.WRITE)
             {
-                foreach (DataRow raw in paramList.Rows)
+                lock (paramList)
                 {
-                    uint paramId = (uint)raw[ParamListColumnNames.Id.ToString()];
-                    if (callbackData.IdList.Contains(paramId))
+                    foreach (DataRow raw in paramList.Rows)
                     {
-                        string paramValue = DataManager.GetStringParameterValue(paramId);
-                        if (paramValue != null)
+                        uint paramId = (uint)raw[ParamListColumnNames.Id.ToString()];
+                        if (callbackData.IdList.Contains(paramId))
                         {
-                            raw[ParamListColumnNames.CValue.ToString()] = paramValue;
+                            string paramValue = DataManager.GetStringParameterValue(paramId);
+                            if (paramValue != null)
+                            {
+                                raw[ParamListColumnNames.CValue.ToString()] = paramValue;
+                            }
                         }
                     }
                 }
@@ -621,11 +631,11 @@ namespace Nemesis
 
                 try
                 {
-                    DataManager.SetParameterValue((uint)row[ParamListColumnNames.Id.ToString()], (string)row[ParamListColumnNames.Value.ToString()], (string)row[ParamListColumnNames.Formula.ToString()]);
+                    DataManager.SetParameterValue((uint)row[ParamListColumnNames.Id.ToString()], row[ParamListColumnNames.Value.ToString()] as string, row[ParamListColumnNames.Formula.ToString()] as string);
                 }
                 catch (Exception exc)
                 {
-                    string errorString = exc.Message + " Name=" + (string)row[ParamListColumnNames.Name.ToString()] + " Value=" + (string)row[ParamListColumnNames.Value.ToString()];
+                    string errorString = exc.Message + " Name=" + (string)row[ParamListColumnNames.Name.ToString()] + " Value=" + (row[ParamListColumnNames.Value.ToString()] as string);
                     StackFrame frame = new StackFrame(1, true);
                     string name = frame.GetMethod().ToString();
                     uint lineNum = (uint)frame.GetFileLineNumber();
@@ -679,8 +689,8 @@ namespace Nemesis
                     textWriter.WriteLine((string)param[ParamListColumnNames.Name.ToString()]);
                     // The current value is what gets saved, so after loading it becomes the
                     // configured Value.
-                    textWriter.WriteLine((string)param[ParamListColumnNames.CValue.ToString()]);
-                    textWriter.WriteLine((string)param[ParamListColumnNames.Formula.ToString()]);
+                    textWriter.WriteLine(param[ParamListColumnNames.CValue.ToString()] as string);
+                    textWriter.WriteLine(param[ParamListColumnNames.Formula.ToString()] as string);
                 }
             }
         }

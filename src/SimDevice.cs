@@ -281,11 +281,12 @@ namespace Nemesis
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void NotifyPropertyChanged(string prop)
         {
-            // The field is read twice; a handler removed on another thread between the check and
-            // the call could leave it null at the call.
-            if (propertyChangedEvent != null)
+            // The field is read once into a local, so a handler removed on another thread between
+            // the check and the call cannot leave it null at the call.
+            PropertyChangedEventHandler handler = propertyChangedEvent;
+            if (handler != null)
             {
-                propertyChangedEvent(this, new PropertyChangedEventArgs(prop));
+                handler(this, new PropertyChangedEventArgs(prop));
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using NemesisCore;
 using Xunit;
@@ -89,6 +90,7 @@ namespace Nemesis.Tests
             int firstAddress = Manager.DeviceCount;
             SimDevice selected = Manager.CurrentSelectedDevice;
             var device = new ProtocolSimDevice();
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 Manager.DeviceCount = 30;
@@ -108,9 +110,15 @@ namespace Nemesis.Tests
                 Manager.CurrentSelectedDevice = device;
 
                 Assert.Equal(Archive("1", "0", "AdapterVendor"), Save());
+
+                // A name with bit 63 set is negative; its minus sign must not depend on the culture.
+                device.DeviceConfig.J1939Name = -123456789;
+                CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+                Assert.Equal(Archive("1", "0", "AdapterVendor").Replace("123456789", "-123456789"), Save());
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 device.StopSimulation();
                 RemoveAddedDevices(count, selected);
                 Manager.DeviceCount = firstAddress;

@@ -21,11 +21,14 @@ namespace Nemesis.Tests
                 Assert.True(device.IsRunning);
                 Assert.Contains("IsRunning", changes);
                 Devices.Add(device, Devices.Speed, "1500");
+                // A parameter whose value was never set is kept as an empty cell.
+                device.AddParameter(new ParameterData(device.DataManager, Devices.Mode, "Mode", null, null));
                 device.StopSimulation();
                 device.DataManager.SetParameterValue(Devices.Speed, "0", "");
 
                 device.StartSimulation();
                 Assert.Equal("1500", device.DataManager.GetStringParameterValue(Devices.Speed));
+                device.SaveConfiguration(new System.IO.StringWriter());
                 Assert.Throws<NemesisException>(() => second.StartSimulation());
                 Assert.False(second.IsRunning);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Threading.Tasks;
 using NemesisCore;
 using Xunit;
 
@@ -33,6 +34,8 @@ namespace Nemesis.Tests
                 Request(device, CallbackData.RequestTypes.READ, Devices.Proprietary, "AA");
                 Request(device, CallbackData.RequestTypes.READ, Devices.Proprietary, "AA");
                 Request(device, CallbackData.RequestTypes.READ, Devices.Proprietary, "BB");
+                Request(device, CallbackData.RequestTypes.ACK, Devices.Proprietary, null);
+                Request(device, CallbackData.RequestTypes.READ, Devices.Proprietary, "BB");
                 Request(device, CallbackData.RequestTypes.DM1, 100, "D1");
                 Request(device, CallbackData.RequestTypes.DM1, 101, "D2");
                 device.DataManager.SetParameterValue(Devices.Speed, "250", "");
@@ -43,14 +46,40 @@ namespace Nemesis.Tests
                 Assert.Equal(new[]
                 {
                     "3,REQUEST,0x0000F004,EngineSpeed,W2,NA,NA",
-                    "2,REQUEST,0x0000FF10,Proprietary,AA,NA,NA",
-                    "1,REQUEST,0x0000FF10,Proprietary,BB,NA,NA",
+                    "3,REQUEST,0x0000FF10,Proprietary,,NA,NA",
+                    "2,REQUEST,0x0000FF10,Proprietary,BB,NA,NA",
                     "1,DM1,0x00000064,Oil pressure low,D1,NA,NA",
                     "1,DM1,0x00000065,NA,D2,NA,NA",
                     "1,WRITE,0x00000001,NA,W1,NA,NA",
                 }, Rows(device));
                 Assert.Equal("250", device.ParamList[0]["CValue"]);
                 Assert.Equal("100", device.ParamList[0]["Value"]);
+            }
+            finally
+            {
+                Devices.Release(device);
+            }
+        }
+
+        [Fact]
+        public void WriteWaitsWhileAParameterIsBeingAdded()
+        {
+            ProtocolSimDevice device = Devices.Start(DeviceTypes.Device_J1939, 23);
+            Task write = null;
+            bool writtenDuringAdd = false;
+            device.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "ParamList" && write == null)
+                {
+                    write = Task.Run(() => Request(device, CallbackData.RequestTypes.WRITE, Devices.Speed, "W1"));
+                    writtenDuringAdd = write.Wait(500);
+                }
+            };
+            try
+            {
+                Devices.Add(device, Devices.Speed, "100");
+                write.Wait();
+                Assert.False(writtenDuringAdd);
             }
             finally
             {
@@ -117,6 +146,7 @@ namespace Nemesis.Tests
                 Assert.Equal("0102", args.RequestData);
                 Assert.Equal(CallbackData.RequestTypes.WRITE, args.TypeOfRequest);
                 Assert.Equal(timestamp, args.Timestamp);
+                Assert.Equal(timestamp, device.IncomingRequestTable.Rows[0]["Timestamp"]);
                 Assert.Equal(new[] { device.SimID }, switches);
 
                 device.IncomingRequestTable.Rows.Clear();
