@@ -62,7 +62,7 @@ namespace Nemesis.Tests
         }
 
         [Fact]
-        public void WriteWaitsWhileAParameterIsBeingAdded()
+        public async Task WriteWaitsWhileAParameterIsBeingAdded()
         {
             ProtocolSimDevice device = Devices.Start(DeviceTypes.Device_J1939, 23);
             Task write = null;
@@ -78,7 +78,7 @@ namespace Nemesis.Tests
             try
             {
                 Devices.Add(device, Devices.Speed, "100");
-                write.Wait();
+                await write;
                 Assert.False(writtenDuringAdd);
             }
             finally
