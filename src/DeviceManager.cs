@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Linq;
 using NemesisCore;
 using ResponseManager;
@@ -14,7 +13,6 @@ namespace Nemesis
     public class DeviceManager : INotifyPropertyChanged,IConfiguration
     {
         #region Save and Load
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SaveConfiguration(TextWriter streamWriter)
         {
             SimDevice currentSelectedDevice = DeviceManager.Instance.CurrentSelectedDevice;
@@ -65,7 +63,6 @@ namespace Nemesis
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadConfiguration(TextReader streamReader)
         {
             String myString = null;
@@ -202,7 +199,6 @@ namespace Nemesis
         private static ObservableCollection<SimDevice> s_DeviceList;
         public ObservableCollection<SimDevice> DeviceList
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 if (null == s_DeviceList)
@@ -216,12 +212,10 @@ namespace Nemesis
         private static SimDevice _currentSelectedDevice;
         public SimDevice CurrentSelectedDevice
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _currentSelectedDevice;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 if (value != _currentSelectedDevice)
@@ -239,15 +233,12 @@ namespace Nemesis
         private int _DeviceCount=0;
         public int DeviceCount
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return this._DeviceCount; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._DeviceCount = value;
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddDevices(SimDevice simulatorDevice)
         {
             if (null != simulatorDevice)
@@ -257,7 +248,6 @@ namespace Nemesis
                 DeviceList.Add(simulatorDevice);
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveDevices(int index)
         {
             // The device's sim info is released before it leaves the list. An invalid index throws
@@ -270,7 +260,6 @@ namespace Nemesis
         private static DeviceManager instance = null;
         public static DeviceManager Instance
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 // Lazy creation with no locking; two threads reaching this at once could each
@@ -291,7 +280,6 @@ namespace Nemesis
         #region Events
         [field:NonSerialized] public event PropertyChangedEventHandler PropertyChanged;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnPropertyChanged(Properties e)
         {
             if(null != PropertyChanged)

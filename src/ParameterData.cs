@@ -5,7 +5,6 @@ using System.ComponentModel;
 
 using NemesisCore;
 using ResponseManager;
-using System.Runtime.CompilerServices;
 
 namespace Nemesis
 {
@@ -21,7 +20,6 @@ namespace Nemesis
         private List<string> enumList;
         private DataManager dataManager;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [CLSCompliant(false)]
         public ParameterData(DataManager dm, uint paramId, string paramName, string value, string paramFormula)
         {
@@ -194,7 +192,6 @@ namespace Nemesis
 		/// Notifies the property changed.
 		/// </summary>
 		/// <param name="e">The Properties e.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void NotifyPropertyChanged(Properties e)
         {
 

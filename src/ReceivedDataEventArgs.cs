@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using NemesisCore;
 using static NemesisCore.CallbackData;
-using System.Runtime.CompilerServices;
 
 #endregion
 
@@ -40,9 +39,7 @@ namespace Nemesis
         [CLSCompliant(false)]
         public IEnumerable<KeyValuePair<uint, string>> ParameterData
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return parameterData; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { parameterData = value; }
         }
 
@@ -52,9 +49,7 @@ namespace Nemesis
         /// <value>The request data.</value>
         public string RequestData
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return requestData; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { requestData = value; }
         }
 
@@ -64,9 +59,7 @@ namespace Nemesis
         /// <value>The request type.</value>
         public RequestTypes TypeOfRequest
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return requestType; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { requestType = value; }
         }
 
@@ -76,9 +69,7 @@ namespace Nemesis
         /// <value>The timestamp.</value>
         public DateTime Timestamp
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return timestamp; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set { timestamp = value; }
         }
 
@@ -93,7 +84,6 @@ namespace Nemesis
         /// <param name="requestData">The request data.</param>
         /// <param name="requestType">The request type.</param>
         /// <param name="timeStamp">The time stamp.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [CLSCompliant(false)]
         public ReceivedDataEventArgs(IEnumerable<KeyValuePair<uint, string>> parameterData, string requestData, RequestTypes requestType, DateTime timeStamp)
         {

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using NemesisCore;
-using System.Runtime.CompilerServices;
 using ResponseManager;
 using ConfigurationManager;
 
@@ -100,7 +99,6 @@ namespace Nemesis
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             add
             {
                 PropertyChangedEventHandler handler2;
@@ -115,7 +113,6 @@ namespace Nemesis
                 }
                 while (propertychangedevent != handler2);
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             remove
             {
                 PropertyChangedEventHandler handler2;
@@ -140,7 +137,6 @@ namespace Nemesis
         /// Saves the configuration.
         /// </summary>
         /// <param name="streamWriter">The writer.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SaveConfiguration(TextWriter streamWriter)
         {
             // The device settings are written before the simulator-specific data;
@@ -153,7 +149,6 @@ namespace Nemesis
         /// Loads the configuration.
         /// </summary>
         /// <param name="streamReader">The reader.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadConfiguration(TextReader streamReader)
         {
             // The device settings are read first, in the write order of SaveConfiguration, so the
@@ -172,7 +167,6 @@ namespace Nemesis
         /// <value>The device configuration.</value>
         public DeviceConfig DeviceConfig
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 // Created on first access, so DeviceConfig never returns null; this lazy path has
@@ -185,7 +179,6 @@ namespace Nemesis
         /// <summary>
         /// Starts the simulation.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartSimulation()
         {
             // IsRunning mirrors the derived class's start result, so a failed start leaves it
@@ -196,7 +189,6 @@ namespace Nemesis
         /// <summary>
         /// Creates the simulation information.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void CreateSimInfo()
         {
             CreateSimulatorInfo();
@@ -205,7 +197,6 @@ namespace Nemesis
         /// <summary>
         /// Deletes the simulation information.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DeleteSimInfo()
         {
             DeleteSimulatorInfo();
@@ -214,7 +205,6 @@ namespace Nemesis
         /// <summary>
         /// Stops the simulation.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopSimulation()
         {
             // The flag is cleared and the change raised before the derived class stops, so
@@ -231,9 +221,7 @@ namespace Nemesis
         /// </value>
         public bool IsRunning
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return isRunning; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
                 // Assigning the current value is a no-op, so repeated starts or stops raise no
@@ -252,9 +240,7 @@ namespace Nemesis
         /// <value>The config filename.</value>
         public string ConfigFileName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return configFilename; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { configFilename = value; }
         }
 
@@ -264,9 +250,7 @@ namespace Nemesis
         /// <value>The sort info.</value>
         public string SortInfo
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return sortInfo; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { sortInfo = value; }
         }
 
@@ -278,7 +262,6 @@ namespace Nemesis
         /// Notifies the property changed.
         /// </summary>
         /// <param name="prop">The prop.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void NotifyPropertyChanged(string prop)
         {
             // The field is read once into a local, so a handler removed on another thread between
