@@ -101,31 +101,31 @@ namespace Nemesis
         {
             add
             {
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler expected;
                 // Lock-free subscribe: the handler list is rebuilt and swapped in only if no other
                 // thread changed it meanwhile, so concurrent adds are never lost.
-                PropertyChangedEventHandler propertychangedevent = this.propertyChangedEvent;
+                PropertyChangedEventHandler current = this.propertyChangedEvent;
                 do
                 {
-                    handler2 = propertychangedevent;
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler) Delegate.Combine(handler2, value);
-                    propertychangedevent = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, handler3, handler2);
+                    expected = current;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler) Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, updated, expected);
                 }
-                while (propertychangedevent != handler2);
+                while (current != expected);
             }
             remove
             {
-                PropertyChangedEventHandler handler2;
-                PropertyChangedEventHandler propertychangedevent = this.propertyChangedEvent;
+                PropertyChangedEventHandler expected;
+                PropertyChangedEventHandler current = this.propertyChangedEvent;
                 do
                 {
-                    handler2 = propertychangedevent;
+                    expected = current;
                     // Delegate.Remove on a handler that was never added leaves the list unchanged,
                     // so the loop still ends after one pass.
-                    PropertyChangedEventHandler handler3 = (PropertyChangedEventHandler) Delegate.Remove(handler2, value);
-                    propertychangedevent = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, handler3, handler2);
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler) Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.propertyChangedEvent, updated, expected);
                 }
-                while (propertychangedevent != handler2);
+                while (current != expected);
             }
         }
 
