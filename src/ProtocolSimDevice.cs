@@ -41,7 +41,7 @@ namespace Nemesis
         private int SimulatorID = -1;
 
         // Set when the request table changed and a refresh of the view is pending
-        private bool paramListUpdateGuard;
+        private bool requestTableChanged;
 
         // List to store device type and address
         private static List<KeyValuePair<int, DeviceTypes>> deviceAddressList = new List<KeyValuePair<int, DeviceTypes>>();
@@ -276,9 +276,9 @@ namespace Nemesis
             {
                 try
                 {
-                    if (paramListUpdateGuard)
+                    if (requestTableChanged)
                     {
-                        paramListUpdateGuard = false;
+                        requestTableChanged = false;
                         NotifyPropertyChanged(Properties.IncomingRequestTable.ToString());
                     }
                 }
@@ -393,7 +393,7 @@ namespace Nemesis
 
             lock (requestTable)
             {
-                foreach (DataRow raw in requestTable.Rows)
+                foreach (DataRow row in requestTable.Rows)
                 {
                     if (DeviceConfig.DeviceType == DeviceTypes.Device_J1939)
                     {
@@ -404,16 +404,16 @@ namespace Nemesis
 
                         //Ids in the range 0xFF00 - 0xFFFF are only counted while their data stays the same
                         if ((callbackData.Data != null) &&
-                            ((string)raw[RqstTableColumnNames.Id.ToString()]).Equals(idString) &&
+                            ((string)row[RqstTableColumnNames.Id.ToString()]).Equals(idString) &&
                             (idValue >= 0xFF00) && (idValue <= 0xFFFF))
                         {
                             // In this ID band a row is only counted again when the data is
                             // identical. Otherwise the scan goes on, and a new row is added for
                             // the new data.
-                            if (callbackData.Data.Equals(raw[RqstTableColumnNames.Data.ToString()]))
+                            if (callbackData.Data.Equals(row[RqstTableColumnNames.Data.ToString()]))
                             {
-                                raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
-                                raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
+                                row[RqstTableColumnNames.Count.ToString()] = (int)row[RqstTableColumnNames.Count.ToString()] + 1;
+                                row[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
                                 dataExist = true;
                                 break;
                             }
@@ -421,11 +421,11 @@ namespace Nemesis
                             continue;
                         }
 
-                        if (((string)raw[RqstTableColumnNames.Id.ToString()]).Equals(idString))
+                        if (((string)row[RqstTableColumnNames.Id.ToString()]).Equals(idString))
                         {
-                            raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
-                            raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
-                            raw[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
+                            row[RqstTableColumnNames.Count.ToString()] = (int)row[RqstTableColumnNames.Count.ToString()] + 1;
+                            row[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
+                            row[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
                             dataExist = true;
                             break;
                         }
@@ -433,7 +433,7 @@ namespace Nemesis
                         continue;
                     }
 
-                    string rowId = raw[RqstTableColumnNames.Id.ToString()].ToString();
+                    string rowId = row[RqstTableColumnNames.Id.ToString()].ToString();
 
                     // E1939 WRITE, READ and GRQST rows store "NA" as Id and keep the ID split into
                     // NTN and Offset. The ID is rebuilt here in the same "0x" + X8 form as
@@ -441,19 +441,19 @@ namespace Nemesis
                     if ((DeviceConfig.DeviceType == DeviceTypes.Device_E1939) && rowId.Equals("NA"))
                     {
                         rowId = "0x" +
-                            UInt32.Parse(raw[RqstTableColumnNames.NTN.ToString()].ToString(), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture) +
-                            UInt32.Parse(raw[RqstTableColumnNames.Offset.ToString()].ToString(), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture);
+                            UInt32.Parse(row[RqstTableColumnNames.NTN.ToString()].ToString(), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture) +
+                            UInt32.Parse(row[RqstTableColumnNames.Offset.ToString()].ToString(), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture);
                     }
 
                     // Outside J1939, a row matches only when both the request type, in its
                     // protocol-specific text, and the ID are equal. This means one ID can have a
                     // separate row per request type.
-                    if (((string)raw[RqstTableColumnNames.RqstType.ToString()]).Equals(Common.UpdateProtocolSpecificData(callbackData.Type.ToString(), DeviceConfig.DeviceType)) &&
+                    if (((string)row[RqstTableColumnNames.RqstType.ToString()]).Equals(Common.UpdateProtocolSpecificData(callbackData.Type.ToString(), DeviceConfig.DeviceType)) &&
                         rowId.Equals(idString))
                     {
-                        raw[RqstTableColumnNames.Count.ToString()] = (int)raw[RqstTableColumnNames.Count.ToString()] + 1;
-                        raw[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
-                        raw[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
+                        row[RqstTableColumnNames.Count.ToString()] = (int)row[RqstTableColumnNames.Count.ToString()] + 1;
+                        row[RqstTableColumnNames.Timestamp.ToString()] = callbackData.Timestamp;
+                        row[RqstTableColumnNames.Data.ToString()] = callbackData.Data;
                         dataExist = true;
                         break;
                     }
@@ -496,7 +496,7 @@ namespace Nemesis
 
             // This marks the request log as changed, so the next UpdateIncomingRequestTable call
             // raises the change notification.
-            paramListUpdateGuard = true;
+            requestTableChanged = true;
 
             // A WRITE may change values inside the data manager, so the current value of each
             // listed parameter is read back. A null result keeps the previous CValue.
@@ -504,15 +504,15 @@ namespace Nemesis
             {
                 lock (paramList)
                 {
-                    foreach (DataRow raw in paramList.Rows)
+                    foreach (DataRow row in paramList.Rows)
                     {
-                        uint paramId = (uint)raw[ParamListColumnNames.Id.ToString()];
+                        uint paramId = (uint)row[ParamListColumnNames.Id.ToString()];
                         if (callbackData.IdList.Contains(paramId))
                         {
                             string paramValue = DataManager.GetStringParameterValue(paramId);
                             if (paramValue != null)
                             {
-                                raw[ParamListColumnNames.CValue.ToString()] = paramValue;
+                                row[ParamListColumnNames.CValue.ToString()] = paramValue;
                             }
                         }
                     }
@@ -590,8 +590,6 @@ namespace Nemesis
 
             ResponseManager.ProtocolType = DeviceConfig.DeviceType;
 
-            bool success = false;
-
             // The previous SimulatorID is passed in, and the returned value replaces it. A result
             // of -1 means the start failed.
             SimulatorID = ConnectionManager.Instance.StartSimulator(
@@ -621,7 +619,7 @@ namespace Nemesis
             // Each start begins with an empty request log. The guard makes the view pick up the
             // cleared table.
             requestTable.Clear();
-            paramListUpdateGuard = true;
+            requestTableChanged = true;
 
             foreach (DataRow row in paramList.Rows)
             {
@@ -649,8 +647,7 @@ namespace Nemesis
             // block the address.
             DeviceAddressList.Add(new KeyValuePair<int, DeviceTypes>(this.DeviceConfig.DeviceAddr, this.DeviceConfig.DeviceType));
 
-            success = true;
-            return success;
+            return true;
         }
 
         /// <summary>
@@ -675,15 +672,13 @@ namespace Nemesis
                 return;
             }
 
-            DataTable copyParamList = paramList;
-
-            lock (copyParamList)
+            lock (paramList)
             {
                 //Save Current Protocol Request List if any
 
-                textWriter.WriteLine(copyParamList.Rows.Count);
+                textWriter.WriteLine(paramList.Rows.Count);
 
-                foreach (DataRow param in copyParamList.Rows)
+                foreach (DataRow param in paramList.Rows)
                 {
                     textWriter.WriteLine((uint)param[ParamListColumnNames.Id.ToString()]);
                     textWriter.WriteLine((string)param[ParamListColumnNames.Name.ToString()]);
@@ -706,49 +701,47 @@ namespace Nemesis
                 return;
             }
 
-            DataTable copyParamList = paramList;
-
-            lock (copyParamList)
+            lock (paramList)
             {
                 //Load Current Protocol Request List if not existing then ignore
                 string line = textReader.ReadLine();
 
                 // The first line must be an integer count. A missing or non-numeric line throws.
                 // Loaded rows are appended to any existing ones.
-                int requestCount = Int32.Parse(line, CultureInfo.InvariantCulture);
-                int pDx = 0;
+                int paramCount = Int32.Parse(line, CultureInfo.InvariantCulture);
+                int paramIndex = 0;
 
                 while (true)
                 {
-                    if (pDx >= requestCount)
+                    if (paramIndex >= paramCount)
                         break;
 
-                    DataRow request = copyParamList.NewRow();
+                    DataRow param = paramList.NewRow();
 
                     // The Id must fit in a uint, or parsing throws.
-                    request[ParamListColumnNames.Id.ToString()] = UInt32.Parse(textReader.ReadLine(), CultureInfo.InvariantCulture);
-                    request[ParamListColumnNames.Name.ToString()] = textReader.ReadLine();
-                    request[ParamListColumnNames.Value.ToString()] = textReader.ReadLine();
-                    request[ParamListColumnNames.CValue.ToString()] = request[ParamListColumnNames.Value.ToString()];
+                    param[ParamListColumnNames.Id.ToString()] = UInt32.Parse(textReader.ReadLine(), CultureInfo.InvariantCulture);
+                    param[ParamListColumnNames.Name.ToString()] = textReader.ReadLine();
+                    param[ParamListColumnNames.Value.ToString()] = textReader.ReadLine();
+                    param[ParamListColumnNames.CValue.ToString()] = param[ParamListColumnNames.Value.ToString()];
 
                     if (DeviceConfig.DeviceType == DeviceTypes.Device_E1939)
                     {
-                        uint paramId = UInt32.Parse(request[ParamListColumnNames.Id.ToString()].ToString(), CultureInfo.InvariantCulture);
+                        uint paramId = UInt32.Parse(param[ParamListColumnNames.Id.ToString()].ToString(), CultureInfo.InvariantCulture);
                         string hexId = paramId.ToString("X8", CultureInfo.InvariantCulture);
-                        request[ParamListColumnNames.NTN.ToString()] = UInt32.Parse(hexId.Substring(0, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-                        request[ParamListColumnNames.Offset.ToString()] = UInt32.Parse(hexId.Substring(4), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        param[ParamListColumnNames.NTN.ToString()] = UInt32.Parse(hexId.Substring(0, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        param[ParamListColumnNames.Offset.ToString()] = UInt32.Parse(hexId.Substring(4), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                     }
 
                     line = textReader.ReadLine();
-                    request[ParamListColumnNames.Formula.ToString()] = line;
+                    param[ParamListColumnNames.Formula.ToString()] = line;
                     // A missing, empty or single-space formula line is stored as an empty formula.
                     if ((line == null) || ("" == line) || (" " == line))
                     {
-                        request[ParamListColumnNames.Formula.ToString()] = "";
+                        param[ParamListColumnNames.Formula.ToString()] = "";
                     }
 
-                    copyParamList.Rows.Add(request);
-                    pDx++;
+                    paramList.Rows.Add(param);
+                    paramIndex++;
                 }
             }
         }
@@ -763,13 +756,13 @@ namespace Nemesis
         /// <param name="type">Message type</param>
         private void AddIdValuePairToList(List<KeyValuePair<uint, string>> idValuePairList, string data, DateTime timestamp, CallbackData.RequestTypes type)
         {
-            ReceivedDataEventArgs data1 = new ReceivedDataEventArgs(idValuePairList, data, type, timestamp);
+            ReceivedDataEventArgs eventArgs = new ReceivedDataEventArgs(idValuePairList, data, type, timestamp);
             // The handler is copied into a local first, so an unsubscribe between the null check
             // and the call cannot cause a null invocation.
             DataReceivedEventHandler handler = DataReceived;
             if (handler != null)
             {
-                handler.Invoke(SimID, data1);
+                handler.Invoke(SimID, eventArgs);
             }
         }
 
