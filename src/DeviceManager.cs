@@ -65,7 +65,7 @@ namespace Nemesis
 
         public void LoadConfiguration(TextReader streamReader)
         {
-            String myString = null;
+            String methodName = null;
             int myCount = 0;
             SimulationTypes simulationType;
             int numberOfDevices;
@@ -75,22 +75,22 @@ namespace Nemesis
                 {
                     // The first line must be archive version 1. Any other value is rejected before
                     // anything else is read.
-                    if (int.Parse((String)(streamReader.ReadLine()), CultureInfo.InvariantCulture) != 1)
+                    if (int.Parse(streamReader.ReadLine(), CultureInfo.InvariantCulture) != 1)
                     {
                         StackFrame frame = new StackFrame(1, true);
-                        myString = frame.GetMethod().ToString();
+                        methodName = frame.GetMethod().ToString();
                         uint lno = (uint)frame.GetFileLineNumber();
-                        throw new NemesisException("Error: Unsupported Archive version.", NemesisExceptionCode_t.CFG_ARCHIVE_UNSUPPORTED_VERSION, NemesisErrorType_t.CONFIG_ERROR_MSG, "Method: " + myString, lno);
+                        throw new NemesisException("Error: Unsupported Archive version.", NemesisExceptionCode_t.CFG_ARCHIVE_UNSUPPORTED_VERSION, NemesisErrorType_t.CONFIG_ERROR_MSG, "Method: " + methodName, lno);
                     }
 
-                    numberOfDevices = int.Parse((String)(streamReader.ReadLine()), CultureInfo.InvariantCulture);
+                    numberOfDevices = int.Parse(streamReader.ReadLine(), CultureInfo.InvariantCulture);
 
                     while (myCount < numberOfDevices)
                     {
                         SimDevice myCurrentSimDevice = null;
                         // Each device starts with its simulation type. Only Protocol creates a
                         // device; Trace and unknown values throw, which ends the load.
-                        simulationType = (SimulationTypes)(int.Parse((String)(streamReader.ReadLine()), CultureInfo.InvariantCulture));
+                        simulationType = (SimulationTypes)(int.Parse(streamReader.ReadLine(), CultureInfo.InvariantCulture));
 
                         switch(simulationType)
                         {
@@ -100,16 +100,16 @@ namespace Nemesis
                             case SimulationTypes.Trace:
                             {
                                 StackFrame frame = new StackFrame(1, true);
-                                myString = frame.GetMethod().ToString();
+                                methodName = frame.GetMethod().ToString();
                                 uint lno = (uint)frame.GetFileLineNumber();
-                                throw new NemesisException("Error", NemesisExceptionCode_t.TRC_SIM_NOT_SUPP, NemesisErrorType_t.CONFIG_WARNING_MSG, "Method: " + myString, lno);
+                                throw new NemesisException("Error", NemesisExceptionCode_t.TRC_SIM_NOT_SUPP, NemesisErrorType_t.CONFIG_WARNING_MSG, "Method: " + methodName, lno);
                             }
                             default:
                             {
                                 StackFrame frame = new StackFrame(1, true);
-                                myString = frame.GetMethod().ToString();
+                                methodName = frame.GetMethod().ToString();
                                 uint lno = (uint)frame.GetFileLineNumber();
-                                throw new NemesisException("Error: Unsupported simulation type.", NemesisExceptionCode_t.CFG_SIM_TYPE_NOT_SUPP, NemesisErrorType_t.CONFIG_WARNING_MSG, "Method: " + myString, lno);
+                                throw new NemesisException("Error: Unsupported simulation type.", NemesisExceptionCode_t.CFG_SIM_TYPE_NOT_SUPP, NemesisErrorType_t.CONFIG_WARNING_MSG, "Method: " + methodName, lno);
                             }
                         }
 
@@ -161,9 +161,9 @@ namespace Nemesis
                         else
                         {
                             System.Diagnostics.StackFrame frame = new System.Diagnostics.StackFrame(1, true);
-                            myString = frame.GetMethod().ToString();
+                            methodName = frame.GetMethod().ToString();
                             UInt32 lno = (uint)frame.GetFileLineNumber();
-                            throw new NemesisException("Error in archive:", NemesisExceptionCode_t.OS_INVALID_FILE_CFG_FILE_ARCHIVE, NemesisErrorType_t.CONFIG_ERROR_MSG, "Method: " + myString, lno);
+                            throw new NemesisException("Error in archive:", NemesisExceptionCode_t.OS_INVALID_FILE_CFG_FILE_ARCHIVE, NemesisErrorType_t.CONFIG_ERROR_MSG, "Method: " + methodName, lno);
                         }
                     }
                 }
@@ -180,7 +180,7 @@ namespace Nemesis
             catch (SystemException e)
             {
                 StackFrame frame = new StackFrame(1, true);
-                string methodName = frame.GetMethod().ToString();
+                methodName = frame.GetMethod().ToString();
                 uint lno = (uint)frame.GetFileLineNumber();
                 throw new NemesisException(e.Message, NemesisExceptionCode_t.CFG_ARCHIVE_PARAM_FAIL, NemesisErrorType_t.CONFIG_FATAL_MSG, "Method: " + methodName, lno);
             }
