@@ -14,7 +14,7 @@ namespace Nemesis
         public event PropertyChangedEventHandler PropertyChanged;
 
         private uint paramId;
-        private string pName;
+        private string paramName;
         private string paramFormula;
         private string dataValue;
         private List<string> enumList;
@@ -30,7 +30,7 @@ namespace Nemesis
                 dataManager = dm;
                 this.paramId = paramId;
                 enumList = dataManager.GetEnumerationList(this.paramId);
-                pName = paramName;
+                this.paramName = paramName;
                 dataValue = value;
                 this.paramFormula = paramFormula;
             }
@@ -100,18 +100,18 @@ namespace Nemesis
         /// 
         public string ParamName
         {
-            get { return pName; }
+            get { return paramName; }
             set
             {
                 try
                 {
-                    pName = value;
+                    paramName = value;
                     NotifyPropertyChanged(Properties.ParamName);
-                    if (!string.IsNullOrEmpty(pName))
+                    if (!string.IsNullOrEmpty(paramName))
                     {
                         // ParamId and ParamName set each other. When the looked-up id equals the
                         // current one, the guard in ParamId returns early and ends the round trip.
-                        ParamId = dataManager.GetParameterId(pName);
+                        ParamId = dataManager.GetParameterId(paramName);
                         NotifyPropertyChanged(Properties.ParamId);
                     }
                 }
@@ -119,7 +119,7 @@ namespace Nemesis
                 {
                     // An empty name never triggered a lookup, so only a named parameter is reset
                     // to the "no parameter" id.
-                    if (!string.IsNullOrEmpty(pName))
+                    if (!string.IsNullOrEmpty(paramName))
                     {
                         ParamId = UInt32.MaxValue;
                         Value = null;
