@@ -188,7 +188,7 @@ namespace Nemesis
 
                     // The index string is parsed as an unsigned number, so a non-numeric index
                     // throws a FormatException. Every row whose Id matches is deleted.
-                    if (Convert.ToUInt32(row[0], CultureInfo.InvariantCulture) != Convert.ToUInt32((index), CultureInfo.InvariantCulture))
+                    if (Convert.ToUInt32(row[ParamListColumnNames.Id.ToString()], CultureInfo.InvariantCulture) != Convert.ToUInt32((index), CultureInfo.InvariantCulture))
                     {
                         continue;
                     }
