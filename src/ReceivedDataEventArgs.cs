@@ -10,7 +10,7 @@ using static NemesisCore.CallbackData;
 namespace Nemesis
 {
     /// <summary>
-    /// Class contains data for <see cref="BroadcastManager.DataReceived"/>
+    /// Class contains data for <see cref="ProtocolSimDevice.DataReceived"/>
     /// </summary>
     public class ReceivedDataEventArgs : EventArgs
     {
