@@ -271,7 +271,7 @@ namespace Nemesis
             NemesisPCLTraceMessage.UpdateLog("In", "Refreshing incoming request DataTable.");
 
             // If another thread holds the monitor, the refresh is skipped rather than waited for.
-            // The guard stays set, so a later call still delivers the notification.
+            // The change flag stays set, so a later call still delivers the notification.
             if (Monitor.TryEnter(this))
             {
                 try
@@ -616,7 +616,7 @@ namespace Nemesis
                     lineNum);
             }
 
-            // Each start begins with an empty request log. The guard makes the view pick up the
+            // Each start begins with an empty request log. The change flag makes the view pick up the
             // cleared table.
             requestTable.Clear();
             requestTableChanged = true;
